@@ -241,9 +241,9 @@ namespace easync
             var reqifId = EAUtils.GetTaggedValue(pkg.Element.ElementID, "reqview.guid", null, repo);
             if (reqifId != "")
             {
-                // Add throws if two packages carry the same reqview.guid, which aborts the whole
-                // export.
-                eaIndex.pkgId.Add(reqifId, pkg.PackageID);
+                // TryAdd keeps the first package found for a guid, as for elements below, so a
+                // package met again inside tmpPkg is not indexed twice.
+                eaIndex.pkgId.TryAdd(reqifId, pkg.PackageID);
             }
             foreach (dynamic obj in EAUtils.GetObjectsUnsorted(pkg.PackageID, -1, ProgramOptions.Self.excludedElemTypes, repo))
             {

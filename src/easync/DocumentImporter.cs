@@ -51,7 +51,7 @@ public class DocumentImporter
         if (repo == null)
         {
             EAUtils.Log("Launch new EA instance");
-            Type? eaType = Type.GetTypeFromCLSID(new Guid("{67F4E0FA-46A7-4255-B084-69A9433D08C3}"));
+            Type? eaType = Type.GetTypeFromCLSID(new Guid("{67F4E0FA-46A7-4255-B084-69A9433D08C3}")) ?? typeof(Repository);
             repo = (Repository?)Activator.CreateInstance(eaType!);
         }
 

@@ -70,7 +70,7 @@ public class EASelect
                 procIds.Add(proc.Id);
             }
 
-            Type? eaType = Type.GetTypeFromCLSID(new Guid("{67F4E0FA-46A7-4255-B084-69A9433D08C3}"));
+            Type? eaType = Type.GetTypeFromCLSID(new Guid("{67F4E0FA-46A7-4255-B084-69A9433D08C3}")) ?? typeof(Repository);
             repo = (Repository?)Activator.CreateInstance(eaType!);
             p = Process.GetProcessesByName("EA");
             foreach (var proc in p)

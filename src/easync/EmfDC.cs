@@ -89,5 +89,7 @@ namespace easync
         public string font = "";
         public string fillRule = "";
         public string clipPath = "";
+        // EMR_SETTEXTALIGN flags: TA_RIGHT 2, TA_CENTER 6, TA_BOTTOM 8, TA_BASELINE 24 (0 is left, top).
+        public uint textAlign = 0;
     }
 }

@@ -72,6 +72,7 @@ public class MyCOM
         IMoniker[] monikers = new IMoniker[1];
         EA.Repository ret = null;
         procId = 0;
+        if (!OperatingSystem.IsWindows()) return null;
 
         try
         {

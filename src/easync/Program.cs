@@ -11,7 +11,7 @@ class Program
         // too.
         Sentry.SentrySdk.Init(options =>
         {
-            options.Dsn = "<SENTRY_DSN>";
+            options.Dsn = Environment.GetEnvironmentVariable("SENTRY_DSN") ?? "";
          });
 
         try
