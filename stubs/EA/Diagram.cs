@@ -6,7 +6,6 @@ namespace EA
         internal Diagram(Dictionary<string, object> row)
         {
             DiagramID = Repository.Number(row, "diagram_id");
-            PackageID = Repository.Number(row, "package_id");
             ParentID = Repository.Number(row, "parentid");
             Type = Repository.Text(row, "diagram_type");
             Name = Repository.Text(row, "name");
@@ -19,7 +18,6 @@ namespace EA
         }
 
         public int DiagramID { get; }
-        public int PackageID { get; }
         public int ParentID { get; }
         public string Type { get; }
         public string Name { get; }

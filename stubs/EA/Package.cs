@@ -24,7 +24,6 @@ namespace EA
             ParentID = Repository.Number(row, "parent_id");
             PackageGUID = Repository.Text(row, "ea_guid");
             Notes = Repository.Text(row, "notes");
-            TreePos = Repository.Number(row, "tpos");
             Created = Repository.Date(row, "createddate");
             Modified = Repository.Date(row, "modifieddate");
         }
@@ -34,7 +33,6 @@ namespace EA
         public string Name { get; set; }
         public string Notes { get; set; } = "";
         public int ParentID { get; set; }
-        public int TreePos { get; set; }
         public DateTime Created { get; set; }
         public DateTime Modified { get; set; }
 
@@ -72,17 +70,17 @@ namespace EA
         {
             if (PackageID == 0)
             {
-                PackageID = repo.Run("INSERT INTO t_package (name, parent_id, ea_guid, notes, tpos, createddate, modifieddate) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
-                    Name, ParentID, PackageGUID, Notes, TreePos, Repository.Date(Created), Repository.Date(Modified));
+                PackageID = repo.Run("INSERT INTO t_package (name, parent_id, ea_guid, notes, createddate, modifieddate) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                    Name, ParentID, PackageGUID, Notes, Repository.Date(Created), Repository.Date(Modified));
                 if (ParentID != 0)
                 {
-                    repo.Run("INSERT INTO t_object (object_type, name, note, package_id, parentid, tpos, ea_guid, pdata1, createddate, modifieddate) VALUES ('Package', @p0, @p1, @p2, 0, @p3, @p4, @p5, @p6, @p7)",
-                        Name, Notes, ParentID, TreePos, PackageGUID, PackageID.ToString(), Repository.Date(Created), Repository.Date(Modified));
+                    repo.Run("INSERT INTO t_object (object_type, name, note, package_id, ea_guid, pdata1, createddate, modifieddate) VALUES ('Package', @p0, @p1, @p2, @p3, @p4, @p5, @p6)",
+                        Name, Notes, ParentID, PackageGUID, PackageID.ToString(), Repository.Date(Created), Repository.Date(Modified));
                 }
                 return true;
             }
-            repo.Run("UPDATE t_package SET name = @p0, parent_id = @p1, notes = @p2, tpos = @p3, createddate = @p4, modifieddate = @p5 WHERE package_id = @p6",
-                Name, ParentID, Notes, TreePos, Repository.Date(Created), Repository.Date(Modified), PackageID);
+            repo.Run("UPDATE t_package SET name = @p0, parent_id = @p1, notes = @p2, createddate = @p3, modifieddate = @p4 WHERE package_id = @p5",
+                Name, ParentID, Notes, Repository.Date(Created), Repository.Date(Modified), PackageID);
             repo.Run("UPDATE t_object SET name = @p0, package_id = @p1, note = @p2 WHERE ea_guid = @p3", Name, ParentID, Notes, PackageGUID);
             return true;
         }

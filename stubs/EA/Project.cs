@@ -22,7 +22,7 @@ namespace EA
             return "EAID_" + guid.Trim('{', '}').Replace('-', '_');
         }
 
-        public string XMLtoGUID(string xmlID)
+        static string XMLtoGUID(string xmlID)
         {
             return "{" + xmlID.Substring("EAID_".Length).Replace('_', '-') + "}";
         }

@@ -65,16 +65,11 @@ namespace easync.Tests
             return svg;
         }
 
-        static int Run(params string[] args)
-        {
-            return (int)typeof(easync.ProgramOptions).Assembly.EntryPoint!.Invoke(null, new object[] { args })!;
-        }
-
         [Fact]
         public void EmfJobConvertsLibreOfficeDrawing()
         {
             var outPath = Path.Combine(dir, "drawing.svg");
-            Assert.Equal(0, Run("emf", "-i", Path.Combine(AppContext.BaseDirectory, "data", "drawing.emf"), "-o", outPath));
+            Assert.Equal(0, Easync.Run("emf", "-i", Path.Combine(AppContext.BaseDirectory, "data", "drawing.emf"), "-o", outPath).code);
 
             var svg = File.ReadAllText(outPath);
             var root = XDocument.Parse(svg).Root!;
@@ -91,8 +86,8 @@ namespace easync.Tests
         {
             var txt = Path.Combine(dir, "a.emf");
             File.WriteAllText(txt, new string('x', 200));
-            Assert.Equal(1, Run("emf", "-i", txt, "-o", Path.Combine(dir, "a.svg")));
-            Assert.Equal(1, Run("emf", "-i", Path.Combine(dir, "missing.emf"), "-o", Path.Combine(dir, "b.svg")));
+            Assert.Equal(1, Easync.Run("emf", "-i", txt, "-o", Path.Combine(dir, "a.svg")).code);
+            Assert.Equal(1, Easync.Run("emf", "-i", Path.Combine(dir, "missing.emf"), "-o", Path.Combine(dir, "b.svg")).code);
             Assert.Throws<InvalidDataException>(() => new Emf2Svg().ConvertEMF(txt, Path.Combine(dir, "c.svg")));
         }
 
