@@ -94,7 +94,7 @@ namespace EA
             var values = new object[] { Type, Name, Alias, Notes, Stereotype, Author, Status, Version, Phase, PackageID, ParentID, TreePos, Repository.Date(Created), Repository.Date(Modified), ElementGUID };
             if (ElementID == 0)
             {
-                ElementID = repo.Run("INSERT INTO t_object (object_type, name, alias, note, stereotype, author, status, version, phase, package_id, parentid, tpos, createddate, modifieddate, ea_guid) " +
+                ElementID = repo.Insert("INSERT INTO t_object (object_type, name, alias, note, stereotype, author, status, version, phase, package_id, parentid, tpos, createddate, modifieddate, ea_guid) " +
                     "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11, @p12, @p13, @p14)", values);
                 return true;
             }

@@ -70,7 +70,7 @@ namespace EA
         {
             if (PackageID == 0)
             {
-                PackageID = repo.Run("INSERT INTO t_package (name, parent_id, ea_guid, notes, createddate, modifieddate) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
+                PackageID = repo.Insert("INSERT INTO t_package (name, parent_id, ea_guid, notes, createddate, modifieddate) VALUES (@p0, @p1, @p2, @p3, @p4, @p5)",
                     Name, ParentID, PackageGUID, Notes, Repository.Date(Created), Repository.Date(Modified));
                 if (ParentID != 0)
                 {

@@ -273,10 +273,13 @@ namespace EA
             return rows;
         }
 
-        /// <summary>
-        /// Runs a statement that changes rows; the id of a row it inserted is returned.
-        /// </summary>
-        internal int Run(string sql, params object[] args)
+        internal void Run(string sql, params object[] args)
+        {
+            Run(connection!, sql, args);
+        }
+
+        // Runs an INSERT and returns the new row's id.
+        internal int Insert(string sql, params object[] args)
         {
             Run(connection!, sql, args);
             return Convert.ToInt32(Rows("SELECT last_insert_rowid() AS id")[0]["id"]);
