@@ -74,10 +74,12 @@ namespace easync.Tests
             var svg = File.ReadAllText(outPath);
             var root = XDocument.Parse(svg).Root!;
             Assert.Equal("0 0 188 108", root.Attribute("viewBox")!.Value);
-            // The blue rectangle, mapped from 1/100 mm to pixels, and the text with its font.
-            Assert.Contains("<path d=\"M 43,53 L 3,53 L 3,3 L 83,3 L 83,53 L 43,53 Z\" fill=\"#3366cc\"", svg);
+            // The blue rectangle, mapped from 1/100 mm to pixels without truncation, its border
+            // polygons keep their width, and the text with its font.
+            Assert.Contains("<path d=\"M 43.96,53.93 L 3.97,53.93 L 3.97,3.97 L 83.94,3.97 L 83.94,53.93 L 43.96,53.93 Z\" fill=\"#3366cc\"", svg);
+            Assert.Contains("<path d=\"M 4.99,53.93 L 3.97,53.93 L 2.95,53.93 L 2.95,3.97 L 3.97,3.97 L 4.99,3.97 L 4.99,53.93 Z\" fill=\"#000000\"", svg);
             Assert.Contains("fill=\"#33aa33\"", svg);
-            Assert.Contains("<text x=\"13\" y=\"93\" xml:space=\"preserve\" font-family=\"DejaVu Sans\" font-size=\"15.99\"", svg);
+            Assert.Contains("<text x=\"13.95\" y=\"93.92\" xml:space=\"preserve\" font-family=\"DejaVu Sans\" font-size=\"15.99\"", svg);
             Assert.Contains("fill=\"#cc0000\" clip-path=\"url(#clip1)\">Hi &amp; EMF</text>", svg);
         }
 
