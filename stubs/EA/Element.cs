@@ -76,12 +76,23 @@ namespace EA
         }
 
         /// <summary>
-        /// Stores the element. An element with a parent element lies in its parent's package, and
-        /// its child elements move with it; the package that a "Package" element stands for takes
-        /// its name, notes and place.
+        /// Stores the element. An element whose PackageID was changed while its ParentID was not
+        /// leaves its parent element for the top of that package; an element with a parent element
+        /// lies in its parent's package. Child elements are not carried along: each element is
+        /// moved by itself. The package that a "Package" element stands for takes its name, notes
+        /// and place.
         /// </summary>
         public bool Update()
         {
+            if (ElementID != 0)
+            {
+                // Compared with the stored row, a new package alone takes the element out of its parent.
+                var stored = repo.GetElementByID(ElementID);
+                if (PackageID != stored.PackageID && ParentID == stored.ParentID)
+                {
+                    ParentID = 0;
+                }
+            }
             if (ParentID != 0)
             {
                 // A "Package" element stands for its package: an element put under it lies in
@@ -100,8 +111,6 @@ namespace EA
             }
             repo.Run("UPDATE t_object SET object_type = @p0, name = @p1, alias = @p2, note = @p3, stereotype = @p4, author = @p5, status = @p6, version = @p7, phase = @p8, " +
                 "package_id = @p9, parentid = @p10, tpos = @p11, createddate = @p12, modifieddate = @p13 WHERE ea_guid = @p14", values);
-            repo.Run("WITH RECURSIVE sub(id) AS (SELECT object_id FROM t_object WHERE parentid = @p0 UNION SELECT o.object_id FROM t_object o JOIN sub ON o.parentid = sub.id) " +
-                "UPDATE t_object SET package_id = @p1 WHERE object_id IN (SELECT id FROM sub)", ElementID, PackageID);
             repo.Run("UPDATE t_package SET name = @p0, notes = @p1, parent_id = @p2 WHERE ea_guid = @p3", Name, Notes, PackageID, ElementGUID);
             return true;
         }

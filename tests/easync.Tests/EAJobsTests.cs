@@ -15,7 +15,8 @@ public class EAJobsTests : IDisposable
               {"name": "Login", "alias": "SRS-1", "status": "Approved", "stereotype": "Functional", "type": "Requirement",
                "taggedValues": {"reqview.guid": "R1", "priority": "High", "description": "one\ntwo"},
                "links": [{"reqview.guid": "R3", "target": "", "stereotype": "satisfy"}],
-               "children": [{"name": "Password", "alias": "SRS-2", "taggedValues": {"reqview.guid": "R2"}}]}]},
+               "children": [{"name": "Password", "alias": "SRS-2", "taggedValues": {"reqview.guid": "R2"},
+                 "children": [{"name": "Strength", "taggedValues": {"reqview.guid": "R4"}}]}]}]},
            {"name": "Logout", "alias": "SRS-3", "taggedValues": {"reqview.guid": "R3"},
             "links": [{"reqview.guid": "R1", "target": "", "stereotype": ""}]}]}
         """;
@@ -54,27 +55,28 @@ public class EAJobsTests : IDisposable
     public void ExportCreatesTheModelAndUpdatesItOnTheNextRun()
     {
         var first = Export();
-        Assert.Equal(new[] { "S1", "R1", "R2", "R3" }, first.AsObject().Select(item => item.Key));
+        Assert.Equal(new[] { "S1", "R1", "R2", "R4", "R3" }, first.AsObject().Select(item => item.Key));
         Assert.Equal("SRS-1", first["R1"]!["alias"]!.ToString());
         Assert.Equal("Approved", first["R1"]!["status"]!.ToString());
         Assert.Equal(first["R3"]!["guid"]!.ToString(), first["R1"]!["links"]![0]!["target"]!.ToString());
         Assert.Equal("satisfy", first["R1"]!["links"]![0]!["stereotype"]!.ToString());
-        Assert.Equal(new[] { "Package|Section|2|0|1", "Requirement|Login|4|0|1", "Requirement|Password|4|4|1", "Requirement|Logout|2|0|2" },
+        Assert.Equal(new[] { "Package|Section|2|0|1", "Requirement|Login|4|0|1", "Requirement|Password|4|4|1", "Requirement|Strength|4|5|1", "Requirement|Logout|2|0|2" },
             Query("SELECT object_type, name, package_id, parentid, tpos FROM t_object WHERE object_id > 1 ORDER BY object_id"));
         Assert.Equal(new[] { "one\r\ntwo" }, Query("SELECT notes FROM t_objectproperties WHERE property = 'description'"));
         Assert.Equal(new[] { "Functional|requirement" }, Query("SELECT stereotype, appliesTo FROM t_stereotypes"));
 
-        // Logout leaves the document, Login is renamed.
+        // Logout and Password, with its child, leave the document, Login is renamed.
         var document = JsonNode.Parse(Document.Replace("\"Login\"", "\"Sign in\""))!;
         document["children"]!.AsArray().RemoveAt(1);
+        document["children"]![0]!["children"]![0]!["children"]!.AsArray().RemoveAt(0);
         var second = Export(document.ToJsonString());
-        Assert.Equal(new[] { "S1", "R1", "R2" }, second.AsObject().Select(item => item.Key));
+        Assert.Equal(new[] { "S1", "R1" }, second.AsObject().Select(item => item.Key));
         foreach (var item in second.AsObject())
         {
             Assert.Equal(first[item.Key]!["guid"]!.ToString(), item.Value!["guid"]!.ToString());
         }
-        Assert.Equal(new[] { "Sign in|Section" }, Query("SELECT o.name, p.name FROM t_object o JOIN t_package p ON o.package_id = p.package_id WHERE o.ea_guid = '" + first["R1"]!["guid"] + "'"));
-        Assert.Equal(new[] { "Logout|#DELETE" }, Query("SELECT o.name, p.name FROM t_object o JOIN t_package p ON o.package_id = p.package_id WHERE o.ea_guid = '" + first["R3"]!["guid"] + "'"));
+        Assert.Equal(new[] { "Sign in|Section|0" }, Query("SELECT o.name, p.name, o.parentid FROM t_object o JOIN t_package p ON o.package_id = p.package_id WHERE o.ea_guid = '" + first["R1"]!["guid"] + "'"));
+        Assert.Equal(new[] { "Password|#DELETE|0", "Strength|#DELETE|0", "Logout|#DELETE|0" }, Query("SELECT o.name, p.name, o.parentid FROM t_object o JOIN t_package p ON o.package_id = p.package_id WHERE o.object_type = 'Requirement' AND o.name <> 'Sign in' ORDER BY o.object_id"));
         Assert.Equal(new[] { "2" }, Query("SELECT COUNT(*) FROM t_connector"));
     }
 
