@@ -301,10 +301,10 @@ namespace easync
 
         private void ExportElements(DataNode jnode, EA.Package parentPkg, EA.Element parentElem, int index, EA.Repository repo)
         {
-            // "xxx" is the key for every node without a reqview.guid, so such nodes all share one
-            // index entry and map to the same item.
+            // A node without a reqview.guid is never indexed, so each such node gets an item of its
+            // own.
             string name = jnode.eaAttributes.GetValueOrDefault("name", "xxx");
-            var guid = jnode.eaTaggedValues.GetValueOrDefault("reqview.guid", "xxx");
+            var guid = jnode.eaTaggedValues.GetValueOrDefault("reqview.guid", "");
             // Export Package (module)
             if (parentPkg == null && parentElem == null)
             {
@@ -363,9 +363,10 @@ namespace easync
             {
                 // Update element
                 objElem = repo.GetElementByID(objElemId);
-                // Sets only the element's link to its parent. The Update call below stores it and
-                // moves the element out of tmpPkg.
-                if (parentPkg != null) objElem.PackageID = parentPkg.PackageID;
+                // Sets the element's package, that of its parent element when it has no parent
+                // package, and its parent. The Update call below stores them and moves the
+                // element out of tmpPkg.
+                objElem.PackageID = parentPkg != null ? parentPkg.PackageID : parentElem.PackageID;
                 if (parentElem != null) objElem.ParentID = parentElem.ElementID;
             }
             else if (objType == "Package")
@@ -375,7 +376,7 @@ namespace easync
                 objPkg.Update();
                 // New items are added to the index right away, so ExportLinks and ReadLinks later
                 // in this run can resolve them.
-                eaIndex.pkgId[guid] = objPkg.PackageID;
+                if (guid != "") eaIndex.pkgId[guid] = objPkg.PackageID;
                 objElem = objPkg.Element;
             }
             else
@@ -390,7 +391,7 @@ namespace easync
                     objElem = parentPkg.Elements.AddNew(name, objType);
                 }
                 objElem.Update();
-                eaIndex.elemId[guid] = objElem.ElementID;
+                if (guid != "") eaIndex.elemId[guid] = objElem.ElementID;
             }
             // TreePos is 1-based, so the child at JSON index 0 is stored as TreePos 1, keeping the
             // JSON order.
@@ -433,7 +434,7 @@ namespace easync
         // Export hyperlinks in requirement text
         private int ExportLinks(DataNode jnode, EA.Repository repo)
         {
-            var guid = jnode.eaTaggedValues.GetValueOrDefault("reqview.guid");
+            var guid = jnode.eaTaggedValues.GetValueOrDefault("reqview.guid", "");
             int ignored = 0;
             // Element may have been ignored in ExportElements (Package -> Package)
             if (eaIndex.elemId.TryGetValue(guid, out int elemId))
@@ -472,7 +473,7 @@ namespace easync
 
         private void ReadLinks(DataNode jnode, EA.Repository repo)
         {
-            var guid = jnode.eaTaggedValues.GetValueOrDefault("reqview.guid");
+            var guid = jnode.eaTaggedValues.GetValueOrDefault("reqview.guid", "");
             // Packages are not asked for links. Only indexed elements get rvLinks, and all other
             // nodes keep an empty list.
             if (!eaIndex.pkgId.TryGetValue(guid, out int pkgId))

@@ -461,7 +461,7 @@ public class DocumentImporter
             { "name", diag.Name.Trim() },
             { "type", "Diagram" },
             { "stereotype", diag.Stereotype },
-            { "elementNotes", diag.Notes.Trim() },
+            { "elementNotes", formattedNotes },
             { "author", diag.Author },
             { "diagram", path },
             { "created", FormatISO(diag.CreatedDate) },
@@ -548,8 +548,8 @@ public class DocumentImporter
             {
                 try
                 {
-                    // Any failure for one element, such as an unknown GUID, is swallowed so the
-                    // rest are still updated.
+                    // A failure for one element, such as an unknown GUID, is logged and the rest
+                    // are still updated.
                     int id = EAUtils.GetObjectIdByGuid(guid, repo);
                     Dictionary<string, string> dict = new Dictionary<string, string>();
                     foreach (var it2 in tags)
@@ -561,8 +561,9 @@ public class DocumentImporter
                     }
                     EAUtils.SetTaggedValues(id, dict, ProgramOptions.Self.eaTaggedValues, repo);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    EAUtils.Log("Can't update {0}: {1}", guid, e.Message);
                 }
             }
             EAUtils.LogProgress(++counter, total);
@@ -578,8 +579,7 @@ public class DocumentImporter
     /// <returns>string</returns>
     public static string FormatISO(DateTime dt)
     {
-        // The trailing Z is written literally without converting to UTC, so local times are
-        // labelled as UTC.
-        return dt.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
+        // EA's times are local; they are converted to UTC for the trailing Z.
+        return dt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
     }
 }

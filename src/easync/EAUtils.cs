@@ -145,7 +145,7 @@ namespace easync
                 var q = $"SELECT stereotype AS stereotype, appliesTo AS appliesTo FROM t_stereotypes WHERE stereotype = '{SQLEscape(st.Key)}'";
                 if (RunQuery(q, repo).Count == 0)
                 {
-                    var appliesTo = SQLEscape(st.Value);
+                    var appliesTo = st.Value;
                     // The stored appliesTo starts with a lowercase letter, so "Class" is written
                     // as "class".
                     var appliesToLower = SQLEscape(appliesTo.Substring(0, 1).ToLower() + appliesTo.Substring(1));
@@ -488,9 +488,8 @@ namespace easync
                 }
 
                 var type = "Dependency";
-                // The escaped form is used both when comparing and when inserting, so a stereotype
-                // containing a quote will not match its stored form.
-                var stereotype = SQLEscape(outLink["stereotype"].ToString());
+                // The stored form is compared, and only the INSERT below escapes it.
+                var stereotype = outLink["stereotype"].ToString();
                 var direction = "Source -> Destination";
                 var create = true;
 
@@ -518,7 +517,7 @@ namespace easync
                     var sql = "INSERT INTO t_connector (ea_guid, direction, connector_type, stereotype, start_object_id, end_object_id, " +
                         "sourceAccess, sourceContainment, sourceIsNavigable, sourceChangeable, sourceTS, sourceStyle, " +
                         "destAccess, destContainment, destIsNavigable, destChangeable, destTS, destStyle, virtualInheritance, lineColor, routeStyle ) " +
-                        $"VALUES ('{guid}', '{direction}', '{type}', '{stereotype}', {sourceId}, {targetId}, " +
+                        $"VALUES ('{guid}', '{direction}', '{type}', '{SQLEscape(stereotype)}', {sourceId}, {targetId}, " +
                         $"'Public', 'Unspecified', 0, 'none', 'instance', '{sourceStyle}', " +
                         $"'Public', 'Unspecified', 1, 'none', 'instance', '{destStyle}', 0, -1, 3 )";
                     repo.Execute(sql);

@@ -121,16 +121,22 @@ public class MyCOM
                                     catch{}
                                 }
                             }
+                            else
+                            {
+                                Marshal.ReleaseComObject(runningObjectVal);
+                            }
                         }
 
                     }
+                    Marshal.ReleaseComObject(ctx);
                 }
+                Marshal.ReleaseComObject(monikers[0]);
             }
         }
         finally
         {
-            // Releases the table and enumerator even when an enumeration call throws; the monikers
-            // and bind contexts are not released here.
+            // Releases the table and enumerator even when an enumeration call throws; each moniker,
+            // bind context and non-matching object is released in the loop.
             if (runningObjectTable != null)
             {
                 Marshal.ReleaseComObject(runningObjectTable);

@@ -96,9 +96,8 @@ public class ProgramOptions
             }
             else if(!arg.StartsWith("-"))
             {
-                // Any non-option argument loads args[0] as the task file, whichever position
-                // triggered it; the task file sets the mode.
-                standalone = args[0];
+                // A non-option argument is loaded as the task file; the task file sets the mode.
+                standalone = arg;
                 taskMode = true;
                 if (!File.Exists(standalone))
                 {

@@ -77,10 +77,9 @@ namespace EA
 
         /// <summary>
         /// Stores the element. An element whose PackageID was changed while its ParentID was not
-        /// leaves its parent element for the top of that package; an element with a parent element
-        /// lies in its parent's package. Child elements are not carried along: each element is
-        /// moved by itself. The package that a "Package" element stands for takes its name, notes
-        /// and place.
+        /// leaves its parent element for the top of that package; otherwise both are stored as they
+        /// are given. Child elements are not carried along: each element is moved by itself. The
+        /// package that a "Package" element stands for takes its name, notes and place.
         /// </summary>
         public bool Update()
         {
@@ -99,8 +98,11 @@ namespace EA
                 // that package.
                 var parent = repo.GetElementByID(ParentID);
                 var parentPkg = repo.GetPackageByGuid(parent.ElementGUID);
-                PackageID = parentPkg?.PackageID ?? parent.PackageID;
-                ParentID = parentPkg == null ? ParentID : 0;
+                if (parentPkg != null)
+                {
+                    PackageID = parentPkg.PackageID;
+                    ParentID = 0;
+                }
             }
             var values = new object[] { Type, Name, Alias, Notes, Stereotype, Author, Status, Version, Phase, PackageID, ParentID, TreePos, Repository.Date(Created), Repository.Date(Modified), ElementGUID };
             if (ElementID == 0)

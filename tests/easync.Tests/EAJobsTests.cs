@@ -65,18 +65,20 @@ public class EAJobsTests : IDisposable
         Assert.Equal(new[] { "one\r\ntwo" }, Query("SELECT notes FROM t_objectproperties WHERE property = 'description'"));
         Assert.Equal(new[] { "Functional|requirement" }, Query("SELECT stereotype, appliesTo FROM t_stereotypes"));
 
-        // Logout and Password, with its child, leave the document, Login is renamed.
+        // Logout and Strength leave the document, Password stays under Login, Login is renamed,
+        // and an item without a reqview.guid is added.
         var document = JsonNode.Parse(Document.Replace("\"Login\"", "\"Sign in\""))!;
         document["children"]!.AsArray().RemoveAt(1);
-        document["children"]![0]!["children"]![0]!["children"]!.AsArray().RemoveAt(0);
+        document["children"]![0]!["children"]![0]!["children"]![0]!["children"]!.AsArray().RemoveAt(0);
+        document["children"]![0]!["children"]!.AsArray().Add(JsonNode.Parse("""{"name": "Note"}"""));
         var second = Export(document.ToJsonString());
-        Assert.Equal(new[] { "S1", "R1" }, second.AsObject().Select(item => item.Key));
-        foreach (var item in second.AsObject())
+        Assert.Equal(new[] { "S1", "R1", "R2", "" }, second.AsObject().Select(item => item.Key));
+        foreach (var item in second.AsObject().Where(item => item.Key != ""))
         {
             Assert.Equal(first[item.Key]!["guid"]!.ToString(), item.Value!["guid"]!.ToString());
         }
-        Assert.Equal(new[] { "Sign in|Section|0" }, Query("SELECT o.name, p.name, o.parentid FROM t_object o JOIN t_package p ON o.package_id = p.package_id WHERE o.ea_guid = '" + first["R1"]!["guid"] + "'"));
-        Assert.Equal(new[] { "Password|#DELETE|0", "Strength|#DELETE|0", "Logout|#DELETE|0" }, Query("SELECT o.name, p.name, o.parentid FROM t_object o JOIN t_package p ON o.package_id = p.package_id WHERE o.object_type = 'Requirement' AND o.name <> 'Sign in' ORDER BY o.object_id"));
+        Assert.Equal(new[] { "Sign in|Section|0", "Password|Section|4", "Strength|#DELETE|0", "Logout|#DELETE|0", "Note|Section|0" },
+            Query("SELECT o.name, p.name, o.parentid FROM t_object o JOIN t_package p ON o.package_id = p.package_id WHERE o.object_type = 'Requirement' ORDER BY o.object_id"));
         Assert.Equal(new[] { "2" }, Query("SELECT COUNT(*) FROM t_connector"));
     }
 
