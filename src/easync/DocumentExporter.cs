@@ -457,7 +457,6 @@ namespace easync
                         link["sourceId"] = sourceId;
                     }
                 }
-                var elem = repo.GetElementByID(elemId);
                 // SetOutgoingLinks returns the number of links it ignored, and these counts are
                 // added up over the whole tree.
                 ignored = EAUtils.SetOutgoingLinks(elemId, jnode.eaLinks, repo);

@@ -557,7 +557,7 @@ public class DocumentImporter
                         // A null JSON value becomes an empty string; for a duplicate key the first
                         // value wins.
                         var val = (it2.Value != null ? it2.Value.ToString() : "");
-                        dict.TryAdd(it2.Key, val!);
+                        dict.TryAdd(it2.Key, val);
                     }
                     EAUtils.SetTaggedValues(id, dict, ProgramOptions.Self.eaTaggedValues, repo);
                 }

@@ -52,10 +52,9 @@ public class EASelect
 
         // connect to EA repository
         EAUtils.Log("Connect to EA instance");
-        var path = eaPath;
         int processId;
         // processId is later used to bring the EA window to the front.
-        var repo = MyCOM.GetActiveEARepository(path, out processId);
+        var repo = MyCOM.GetActiveEARepository(eaPath, out processId);
         if (repo == null)
         {
             // launch EA
@@ -85,7 +84,7 @@ public class EASelect
 
             // open repository unless already opened
             EAUtils.Log("Open EA file");
-            if (!repo!.OpenFile(path))
+            if (!repo!.OpenFile(eaPath))
             {
                 throw new System.IO.IOException("Can't open " + eaPath);
             }

@@ -50,8 +50,8 @@ namespace easync
         /// </summary>
         public PointF TransformPointF(int x, int y)
         {
-            var res = new PointF((float)((x + wdTranslate.X) * wpScale.X / (float)wdScale.X + wpTranslate.X),
-                (float)((y + wdTranslate.Y) * wpScale.Y / (float)wdScale.Y + wpTranslate.Y));
+            var res = new PointF((x + wdTranslate.X) * wpScale.X / (float)wdScale.X + wpTranslate.X,
+                (y + wdTranslate.Y) * wpScale.Y / (float)wdScale.Y + wpTranslate.Y);
 
             var px = res.X;
             // px keeps the original X, because res.X is overwritten before Y is computed.
