@@ -170,8 +170,8 @@ namespace easync
         /// </summary>
         public static string GetTaggedValue(int elemId, string name, string type, EA.Repository repo)
         {
-            var p = $"SELECT value AS value, notes AS notes FROM t_objectproperties WHERE object_id = {elemId} AND property = '{SQLEscape(name)}'";
-            var xnl = RunQuery(p, repo);
+            var q = $"SELECT value AS value, notes AS notes FROM t_objectproperties WHERE object_id = {elemId} AND property = '{SQLEscape(name)}'";
+            var xnl = RunQuery(q, repo);
             if(xnl.Count == 0)
             {
                 return "";
@@ -233,10 +233,10 @@ namespace easync
             var sql = $"DELETE FROM t_objectproperties WHERE object_id = {elemId} AND property IN ('" + string.Join("','", tvs.Keys.Select(SQLEscape)) + "')";
             repo.Execute(sql);
 
-            var ftc = repo.RepositoryType();
+            var repoType = repo.RepositoryType();
 
             // These repository types need the column name "value" in brackets.
-            var sqlServer = (ftc == "JET" || ftc == "ACCESS2007" || ftc == "SQLSVR");
+            var sqlServer = (repoType == "JET" || repoType == "ACCESS2007" || repoType == "SQLSVR");
 
             // insert new
             foreach(var tv in tvs)
